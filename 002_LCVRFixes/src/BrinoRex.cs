@@ -13,6 +13,15 @@ using UnityEngine.XR;
 namespace LCVRFixes;
 
 /// <summary>
+/// Sent as the packet's kind byte, so the values are fixed.
+/// </summary>
+internal enum PushKind : byte
+{
+    OneHand = 1,
+    TwoHand = 2,
+}
+
+/// <summary>
 /// Hand pushes between VR players.
 ///
 /// A hand moving fast enough into another player's torso counts as a touch. The torso is a

@@ -346,7 +346,7 @@ internal static class EveryoneFixes
     /// Always returns false, so LCVR's handler never runs and this one replaces it. Errors are
     /// reported once and swallowed.
     /// </summary>
-    static bool VoiceEffectsPrefix(StartOfRound __instance)
+    static bool VoiceEffectsPrefix(StartOfRound __0)
     {
         try
         {
@@ -363,7 +363,7 @@ internal static class EveryoneFixes
                     continue;
 
                 PlayerControllerB controller = netPlayer.PlayerController;
-                if (controller == null || controller == __instance.localPlayerController || controller.isPlayerDead || controller.currentVoiceChatAudioSource == null)
+                if (controller == null || controller == __0.localPlayerController || controller.isPlayerDead || controller.currentVoiceChatAudioSource == null)
                     continue;
 
                 OccludeAudio occludeAudio = controller.currentVoiceChatAudioSource.GetComponent<OccludeAudio>();

@@ -1,0 +1,343 @@
+// Stand-in for Unity's OpenXR plugin and the headset's OpenXR runtime (plain: hand joints come from SetHandJoints).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using UnityEngine.XR.OpenXR.Features;
+
+namespace UnityEngine.XR.OpenXR
+{
+    public partial class OpenXRSettings : ScriptableObject
+    {
+        public enum RenderMode
+        {
+            MultiPass,
+            SinglePassInstanced,
+        }
+
+        public static OpenXRSettings Instance { get; } = new OpenXRSettings { name = "OpenXRSettings" };
+
+        public RenderMode renderMode = RenderMode.SinglePassInstanced;
+
+        public OpenXRFeature[] features = new OpenXRFeature[0];
+    }
+
+    public static partial class OpenXRRuntime
+    {
+        const int XR_SUCCESS = 0;
+        const int XR_ERROR_VALIDATION_FAILURE = -1;
+        const int XR_ERROR_FUNCTION_UNSUPPORTED = -7;
+        const int XR_ERROR_HANDLE_INVALID = -12;
+        const int XR_ERROR_TIME_INVALID = -30;
+
+        const int XR_TYPE_HAND_TRACKER_CREATE_INFO_EXT = 1000051001;
+        const int XR_TYPE_HAND_JOINTS_LOCATE_INFO_EXT = 1000051002;
+        const int XR_TYPE_HAND_JOINT_LOCATIONS_EXT = 1000051003;
+
+        const string HandTracking = "XR_EXT_hand_tracking";
+        const string ConvertTime = "XR_KHR_win32_convert_performance_counter_time";
+
+        public const int JointCount = 26;
+        const int JointStride = 40;
+        const ulong OrientationValidAndTracked = 0x1 | 0x4;
+
+        // What the runtime offers; a test may remove entries before an instance is created.
+        public static List<string> AvailableExtensions { get; } = new List<string> { HandTracking, ConvertTime };
+
+        public static ulong InstanceHandle { get; private set; }
+        public static ulong SessionHandle { get; private set; }
+        public static ulong AppSpaceHandle { get; private set; }
+
+        static ulong nextHandle = 1;
+        static readonly HashSet<string> enabledExtensions = new HashSet<string>();
+        static readonly List<OpenXRFeature> activeFeatures = new List<OpenXRFeature>();
+        static readonly Dictionary<ulong, int> trackers = new Dictionary<ulong, int>(); // tracker -> hand 0/1
+        static readonly Quaternion[][] handJoints = new Quaternion[2][];
+
+        public static bool IsExtensionEnabled(string extensionName) => enabledExtensions.Contains(extensionName);
+
+        // Instance then session, the way the OpenXR plugin starts them for the enabled features.
+        public static void CreateInstance(IEnumerable<OpenXRFeature> features)
+        {
+            if (InstanceHandle != 0)
+            {
+                DestroyInstance();
+            }
+            List<OpenXRFeature> enabled = (features ?? Enumerable.Empty<OpenXRFeature>()).Where(f => f != null && f.enabled).ToList();
+            foreach (OpenXRFeature f in enabled)
+            {
+                foreach (string ext in (f.openxrExtensionStrings ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    if (AvailableExtensions.Contains(ext))
+                    {
+                        enabledExtensions.Add(ext);
+                    }
+                }
+            }
+
+            InstanceHandle = nextHandle++;
+            XRSettings.enabled = true;
+            Debug.Log("OpenXR instance created; extensions: " + string.Join(" ", enabledExtensions));
+            foreach (OpenXRFeature f in enabled)
+            {
+                bool ok;
+                try
+                {
+                    ok = f.InvokeInstanceCreate(InstanceHandle);
+                }
+                catch (Exception e)
+                {
+                    Debug.LogError(e);
+                    ok = false;
+                }
+                if (ok)
+                {
+                    activeFeatures.Add(f);
+                }
+            }
+
+            SessionHandle = nextHandle++;
+            AppSpaceHandle = nextHandle++;
+            foreach (OpenXRFeature f in activeFeatures)
+            {
+                try
+                {
+                    f.InvokeSessionCreate(SessionHandle);
+                }
+                catch (Exception e)
+                {
+                    Debug.LogError(e);
+                }
+            }
+        }
+
+        public static void DestroyInstance()
+        {
+            if (InstanceHandle == 0)
+            {
+                return;
+            }
+            foreach (OpenXRFeature f in activeFeatures)
+            {
+                try
+                {
+                    f.InvokeSessionDestroy(SessionHandle);
+                }
+                catch (Exception e)
+                {
+                    Debug.LogError(e);
+                }
+            }
+            trackers.Clear();
+            SessionHandle = 0;
+            AppSpaceHandle = 0;
+            foreach (OpenXRFeature f in activeFeatures)
+            {
+                try
+                {
+                    f.InvokeInstanceDestroy(InstanceHandle);
+                }
+                catch (Exception e)
+                {
+                    Debug.LogError(e);
+                }
+            }
+            activeFeatures.Clear();
+            enabledExtensions.Clear();
+            InstanceHandle = 0;
+            XRSettings.enabled = false;
+            Debug.Log("OpenXR instance destroyed");
+        }
+
+        // hand: 0 left, 1 right; 26 rotations in XR_EXT_hand_tracking joint order. The hand is tracked from then on.
+        public static void SetHandJoints(int hand, Quaternion[] jointRotations)
+        {
+            if (jointRotations == null || jointRotations.Length != JointCount)
+            {
+                throw new ArgumentException("Expected " + JointCount + " joint rotations", nameof(jointRotations));
+            }
+            handJoints[hand] = (Quaternion[])jointRotations.Clone();
+        }
+
+        public static void ClearHand(int hand)
+        {
+            handJoints[hand] = null;
+        }
+
+        // ---- native entry points handed out through xrGetInstanceProcAddr ----
+
+        [StructLayout(LayoutKind.Sequential)]
+        struct XrHandTrackerCreateInfoEXT
+        {
+            public int type;
+            public IntPtr next;
+            public int hand;
+            public int handJointSet;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        struct XrHandJointsLocateInfoEXT
+        {
+            public int type;
+            public IntPtr next;
+            public ulong baseSpace;
+            public long time;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        struct XrHandJointLocationsEXT
+        {
+            public int type;
+            public IntPtr next;
+            public uint isActive;
+            public uint jointCount;
+            public IntPtr jointLocations;
+        }
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        delegate int GetInstanceProcAddrFn(ulong instance, [MarshalAs(UnmanagedType.LPStr)] string name, out IntPtr function);
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        delegate int CreateHandTrackerFn(ulong session, ref XrHandTrackerCreateInfoEXT info, out ulong tracker);
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        delegate int DestroyHandTrackerFn(ulong tracker);
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        delegate int LocateHandJointsFn(ulong tracker, ref XrHandJointsLocateInfoEXT info, ref XrHandJointLocationsEXT locations);
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        delegate int ConvertPerformanceCounterFn(ulong instance, ref long counter, out long time);
+
+        // Delegates live in static fields so their native thunks stay valid.
+        static readonly GetInstanceProcAddrFn getInstanceProcAddr = GetInstanceProcAddr;
+        static readonly CreateHandTrackerFn createHandTracker = CreateHandTracker;
+        static readonly DestroyHandTrackerFn destroyHandTracker = DestroyHandTracker;
+        static readonly LocateHandJointsFn locateHandJoints = LocateHandJoints;
+        static readonly ConvertPerformanceCounterFn convertPerformanceCounter = ConvertPerformanceCounterToTime;
+
+        internal static readonly IntPtr GetInstanceProcAddrPointer = Marshal.GetFunctionPointerForDelegate(getInstanceProcAddr);
+
+        static readonly Dictionary<string, (string extension, IntPtr pointer)> functions = new Dictionary<string, (string, IntPtr)>
+        {
+            ["xrCreateHandTrackerEXT"] = (HandTracking, Marshal.GetFunctionPointerForDelegate(createHandTracker)),
+            ["xrDestroyHandTrackerEXT"] = (HandTracking, Marshal.GetFunctionPointerForDelegate(destroyHandTracker)),
+            ["xrLocateHandJointsEXT"] = (HandTracking, Marshal.GetFunctionPointerForDelegate(locateHandJoints)),
+            ["xrConvertWin32PerformanceCounterToTimeKHR"] = (ConvertTime, Marshal.GetFunctionPointerForDelegate(convertPerformanceCounter)),
+        };
+
+        static int GetInstanceProcAddr(ulong instance, string name, out IntPtr function)
+        {
+            function = IntPtr.Zero;
+            if (instance == 0 || instance != InstanceHandle)
+            {
+                return XR_ERROR_HANDLE_INVALID;
+            }
+            if (name == null || !functions.TryGetValue(name, out var entry) || !enabledExtensions.Contains(entry.extension))
+            {
+                return XR_ERROR_FUNCTION_UNSUPPORTED;
+            }
+            function = entry.pointer;
+            return XR_SUCCESS;
+        }
+
+        static int CreateHandTracker(ulong session, ref XrHandTrackerCreateInfoEXT info, out ulong tracker)
+        {
+            tracker = 0;
+            if (session == 0 || session != SessionHandle)
+            {
+                return XR_ERROR_HANDLE_INVALID;
+            }
+            if (info.type != XR_TYPE_HAND_TRACKER_CREATE_INFO_EXT || (info.hand != 1 && info.hand != 2) || info.handJointSet != 0)
+            {
+                return XR_ERROR_VALIDATION_FAILURE;
+            }
+            tracker = nextHandle++;
+            trackers[tracker] = info.hand - 1;
+            return XR_SUCCESS;
+        }
+
+        static int DestroyHandTracker(ulong tracker)
+        {
+            return trackers.Remove(tracker) ? XR_SUCCESS : XR_ERROR_HANDLE_INVALID;
+        }
+
+        static int LocateHandJoints(ulong tracker, ref XrHandJointsLocateInfoEXT info, ref XrHandJointLocationsEXT locations)
+        {
+            if (!trackers.TryGetValue(tracker, out int hand) || info.baseSpace != AppSpaceHandle)
+            {
+                return XR_ERROR_HANDLE_INVALID;
+            }
+            if (info.type != XR_TYPE_HAND_JOINTS_LOCATE_INFO_EXT || locations.type != XR_TYPE_HAND_JOINT_LOCATIONS_EXT
+                || locations.jointCount != JointCount || locations.jointLocations == IntPtr.Zero)
+            {
+                return XR_ERROR_VALIDATION_FAILURE;
+            }
+            if (info.time <= 0)
+            {
+                return XR_ERROR_TIME_INVALID;
+            }
+
+            Quaternion[] joints = handJoints[hand];
+            locations.isActive = joints != null ? 1u : 0u;
+            byte[] bytes = new byte[JointCount * JointStride];
+            for (int j = 0; j < JointCount && joints != null; j++)
+            {
+                int o = j * JointStride;
+                Quaternion q = joints[j];
+                BitConverter.GetBytes(OrientationValidAndTracked).CopyTo(bytes, o);
+                BitConverter.GetBytes(q.x).CopyTo(bytes, o + 8);
+                BitConverter.GetBytes(q.y).CopyTo(bytes, o + 12);
+                BitConverter.GetBytes(q.z).CopyTo(bytes, o + 16);
+                BitConverter.GetBytes(q.w).CopyTo(bytes, o + 20);
+                BitConverter.GetBytes(0.01f).CopyTo(bytes, o + 36); // radius; positions are not tracked
+            }
+            Marshal.Copy(bytes, 0, locations.jointLocations, bytes.Length);
+            return XR_SUCCESS;
+        }
+
+        // The performance counter is in nanoseconds (see stubs/kernel32), like XrTime.
+        static int ConvertPerformanceCounterToTime(ulong instance, ref long counter, out long time)
+        {
+            time = 0;
+            if (instance == 0 || instance != InstanceHandle)
+            {
+                return XR_ERROR_HANDLE_INVALID;
+            }
+            if (counter <= 0)
+            {
+                return XR_ERROR_TIME_INVALID;
+            }
+            time = counter;
+            return XR_SUCCESS;
+        }
+    }
+}
+
+namespace UnityEngine.XR.OpenXR.Features
+{
+    public abstract partial class OpenXRFeature : ScriptableObject
+    {
+        public bool enabled;
+
+        internal string nameUi;
+        internal string version;
+        internal string company;
+        internal string featureIdInternal;
+        internal string openxrExtensionStrings;
+
+        protected static IntPtr xrGetInstanceProcAddr => OpenXRRuntime.GetInstanceProcAddrPointer;
+
+        protected static ulong GetCurrentAppSpace() => OpenXRRuntime.AppSpaceHandle;
+
+        protected virtual bool OnInstanceCreate(ulong xrInstance) => true;
+        protected virtual void OnSessionCreate(ulong xrSession) { }
+        protected virtual void OnSessionDestroy(ulong xrSession) { }
+        protected virtual void OnInstanceDestroy(ulong xrInstance) { }
+
+        internal bool InvokeInstanceCreate(ulong xrInstance) => OnInstanceCreate(xrInstance);
+        internal void InvokeSessionCreate(ulong xrSession) => OnSessionCreate(xrSession);
+        internal void InvokeSessionDestroy(ulong xrSession) => OnSessionDestroy(xrSession);
+        internal void InvokeInstanceDestroy(ulong xrInstance) => OnInstanceDestroy(xrInstance);
+    }
+}
