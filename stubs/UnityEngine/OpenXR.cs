@@ -2,6 +2,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using UnityEngine.XR.OpenXR.Features;
 
@@ -164,7 +166,15 @@ namespace UnityEngine.XR.OpenXR
             handJoints[hand] = null;
         }
 
+        // Stand-in only: the runtime forgets its hand trackers, so later locate calls fail with XR_ERROR_HANDLE_INVALID.
+        public static void DropHandTrackers()
+        {
+            trackers.Clear();
+        }
+
         // ---- native entry points handed out through xrGetInstanceProcAddr ----
+        // Real unmanaged entry points ([UnmanagedCallersOnly]); a pointer made from a delegate would be
+        // turned back into that delegate by Marshal.GetDelegateForFunctionPointer and fail the caller's cast.
 
         [StructLayout(LayoutKind.Sequential)]
         struct XrHandTrackerCreateInfoEXT
@@ -194,77 +204,86 @@ namespace UnityEngine.XR.OpenXR
             public IntPtr jointLocations;
         }
 
-        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        delegate int GetInstanceProcAddrFn(ulong instance, [MarshalAs(UnmanagedType.LPStr)] string name, out IntPtr function);
-
-        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        delegate int CreateHandTrackerFn(ulong session, ref XrHandTrackerCreateInfoEXT info, out ulong tracker);
-
-        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        delegate int DestroyHandTrackerFn(ulong tracker);
-
-        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        delegate int LocateHandJointsFn(ulong tracker, ref XrHandJointsLocateInfoEXT info, ref XrHandJointLocationsEXT locations);
-
-        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        delegate int ConvertPerformanceCounterFn(ulong instance, ref long counter, out long time);
-
-        // Delegates live in static fields so their native thunks stay valid.
-        static readonly GetInstanceProcAddrFn getInstanceProcAddr = GetInstanceProcAddr;
-        static readonly CreateHandTrackerFn createHandTracker = CreateHandTracker;
-        static readonly DestroyHandTrackerFn destroyHandTracker = DestroyHandTracker;
-        static readonly LocateHandJointsFn locateHandJoints = LocateHandJoints;
-        static readonly ConvertPerformanceCounterFn convertPerformanceCounter = ConvertPerformanceCounterToTime;
-
-        internal static readonly IntPtr GetInstanceProcAddrPointer = Marshal.GetFunctionPointerForDelegate(getInstanceProcAddr);
+        internal static readonly IntPtr GetInstanceProcAddrPointer = EntryPoint(nameof(GetInstanceProcAddr));
 
         static readonly Dictionary<string, (string extension, IntPtr pointer)> functions = new Dictionary<string, (string, IntPtr)>
         {
-            ["xrCreateHandTrackerEXT"] = (HandTracking, Marshal.GetFunctionPointerForDelegate(createHandTracker)),
-            ["xrDestroyHandTrackerEXT"] = (HandTracking, Marshal.GetFunctionPointerForDelegate(destroyHandTracker)),
-            ["xrLocateHandJointsEXT"] = (HandTracking, Marshal.GetFunctionPointerForDelegate(locateHandJoints)),
-            ["xrConvertWin32PerformanceCounterToTimeKHR"] = (ConvertTime, Marshal.GetFunctionPointerForDelegate(convertPerformanceCounter)),
+            ["xrCreateHandTrackerEXT"] = (HandTracking, EntryPoint(nameof(CreateHandTracker))),
+            ["xrDestroyHandTrackerEXT"] = (HandTracking, EntryPoint(nameof(DestroyHandTracker))),
+            ["xrLocateHandJointsEXT"] = (HandTracking, EntryPoint(nameof(LocateHandJoints))),
+            ["xrConvertWin32PerformanceCounterToTimeKHR"] = (ConvertTime, EntryPoint(nameof(ConvertPerformanceCounterToTime))),
         };
 
-        static int GetInstanceProcAddr(ulong instance, string name, out IntPtr function)
+        static IntPtr EntryPoint(string method) =>
+            typeof(OpenXRRuntime).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static).MethodHandle.GetFunctionPointer();
+
+        // int (ulong instance, const char* name, void** function)
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvStdcall) })]
+        static int GetInstanceProcAddr(ulong instance, IntPtr name, IntPtr function)
         {
-            function = IntPtr.Zero;
+            if (function == IntPtr.Zero || name == IntPtr.Zero)
+            {
+                return XR_ERROR_VALIDATION_FAILURE;
+            }
+            Marshal.WriteIntPtr(function, IntPtr.Zero);
             if (instance == 0 || instance != InstanceHandle)
             {
                 return XR_ERROR_HANDLE_INVALID;
             }
-            if (name == null || !functions.TryGetValue(name, out var entry) || !enabledExtensions.Contains(entry.extension))
+            if (!functions.TryGetValue(Marshal.PtrToStringAnsi(name), out var entry) || !enabledExtensions.Contains(entry.extension))
             {
                 return XR_ERROR_FUNCTION_UNSUPPORTED;
             }
-            function = entry.pointer;
+            Marshal.WriteIntPtr(function, entry.pointer);
             return XR_SUCCESS;
         }
 
-        static int CreateHandTracker(ulong session, ref XrHandTrackerCreateInfoEXT info, out ulong tracker)
+        // int (ulong session, const XrHandTrackerCreateInfoEXT* info, ulong* tracker)
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvStdcall) })]
+        static int CreateHandTracker(ulong session, IntPtr infoPtr, IntPtr trackerPtr)
         {
-            tracker = 0;
+            if (infoPtr == IntPtr.Zero || trackerPtr == IntPtr.Zero)
+            {
+                return XR_ERROR_VALIDATION_FAILURE;
+            }
+            Marshal.WriteInt64(trackerPtr, 0);
             if (session == 0 || session != SessionHandle)
             {
                 return XR_ERROR_HANDLE_INVALID;
             }
+            var info = Marshal.PtrToStructure<XrHandTrackerCreateInfoEXT>(infoPtr);
             if (info.type != XR_TYPE_HAND_TRACKER_CREATE_INFO_EXT || (info.hand != 1 && info.hand != 2) || info.handJointSet != 0)
             {
                 return XR_ERROR_VALIDATION_FAILURE;
             }
-            tracker = nextHandle++;
+            ulong tracker = nextHandle++;
             trackers[tracker] = info.hand - 1;
+            Marshal.WriteInt64(trackerPtr, (long)tracker);
             return XR_SUCCESS;
         }
 
+        // int (ulong tracker)
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvStdcall) })]
         static int DestroyHandTracker(ulong tracker)
         {
             return trackers.Remove(tracker) ? XR_SUCCESS : XR_ERROR_HANDLE_INVALID;
         }
 
-        static int LocateHandJoints(ulong tracker, ref XrHandJointsLocateInfoEXT info, ref XrHandJointLocationsEXT locations)
+        // int (ulong tracker, const XrHandJointsLocateInfoEXT* info, XrHandJointLocationsEXT* locations)
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvStdcall) })]
+        static int LocateHandJoints(ulong tracker, IntPtr infoPtr, IntPtr locationsPtr)
         {
-            if (!trackers.TryGetValue(tracker, out int hand) || info.baseSpace != AppSpaceHandle)
+            if (!trackers.TryGetValue(tracker, out int hand))
+            {
+                return XR_ERROR_HANDLE_INVALID;
+            }
+            if (infoPtr == IntPtr.Zero || locationsPtr == IntPtr.Zero)
+            {
+                return XR_ERROR_VALIDATION_FAILURE;
+            }
+            var info = Marshal.PtrToStructure<XrHandJointsLocateInfoEXT>(infoPtr);
+            var locations = Marshal.PtrToStructure<XrHandJointLocationsEXT>(locationsPtr);
+            if (info.baseSpace != AppSpaceHandle)
             {
                 return XR_ERROR_HANDLE_INVALID;
             }
@@ -279,7 +298,6 @@ namespace UnityEngine.XR.OpenXR
             }
 
             Quaternion[] joints = handJoints[hand];
-            locations.isActive = joints != null ? 1u : 0u;
             byte[] bytes = new byte[JointCount * JointStride];
             for (int j = 0; j < JointCount && joints != null; j++)
             {
@@ -293,24 +311,43 @@ namespace UnityEngine.XR.OpenXR
                 BitConverter.GetBytes(0.01f).CopyTo(bytes, o + 36); // radius; positions are not tracked
             }
             Marshal.Copy(bytes, 0, locations.jointLocations, bytes.Length);
+            locations.isActive = joints != null ? 1u : 0u;
+            Marshal.StructureToPtr(locations, locationsPtr, false);
             return XR_SUCCESS;
         }
 
-        // The performance counter is in nanoseconds (see stubs/kernel32), like XrTime.
-        static int ConvertPerformanceCounterToTime(ulong instance, ref long counter, out long time)
+        // int (ulong instance, const long* counter, long* time); the counter is in ns (stubs/kernel32), like XrTime.
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvStdcall) })]
+        static int ConvertPerformanceCounterToTime(ulong instance, IntPtr counterPtr, IntPtr timePtr)
         {
-            time = 0;
+            if (counterPtr == IntPtr.Zero || timePtr == IntPtr.Zero)
+            {
+                return XR_ERROR_VALIDATION_FAILURE;
+            }
+            Marshal.WriteInt64(timePtr, 0);
             if (instance == 0 || instance != InstanceHandle)
             {
                 return XR_ERROR_HANDLE_INVALID;
             }
+            long counter = Marshal.ReadInt64(counterPtr);
             if (counter <= 0)
             {
                 return XR_ERROR_TIME_INVALID;
             }
-            time = counter;
+            Marshal.WriteInt64(timePtr, counter);
             return XR_SUCCESS;
         }
+    }
+}
+
+namespace System.Runtime.InteropServices
+{
+    // Not in netstandard2.1; the runtime recognises the attribute by its name.
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    internal sealed class UnmanagedCallersOnlyAttribute : Attribute
+    {
+        public Type[] CallConvs;
+        public string EntryPoint;
     }
 }
 
