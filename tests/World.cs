@@ -22,6 +22,11 @@ public sealed class World
     public World()
     {
         Root = NewFolder();
+        // Body grab points is off by default and applies only at Awake; the shared world boots with it on.
+        File.WriteAllText(Path.Combine(Root, "config", "jalviria.lcvrfixes.cfg"), "[Interactions]\nBodyGrabPoints = true\n");
+        // A test type with an LCVR value-type field (a lambda's closure too) loads LCVR while xunit scans the tests, before
+        // the preloader runs, and the patcher then never sees LCVR load.
+        Assert.DoesNotContain(AppDomain.CurrentDomain.GetAssemblies(), a => a.GetName().Name == "LCVR");
         Console.SetOut(TextWriter.Synchronized(log));
         Boot.Start(Root);
     }

@@ -17,7 +17,7 @@ namespace LCVR.Patches
         [HarmonyPostfix]
         private static void OnRoundStart(StartOfRound __instance)
         {
-            if (Plugin.StartInVR)
+            if (!Plugin.Config.DisableVR.Value)
                 VRSession.StartVR(__instance);
         }
     }

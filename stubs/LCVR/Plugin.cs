@@ -15,9 +15,6 @@ namespace LCVR
     [BepInPlugin("io.daxcess.lcvr", "LCVR", "1.0.0")]
     public class Plugin : BaseUnityPlugin
     {
-        // Stand-in only: false keeps the next round out of VR.
-        public static bool StartInVR = true;
-
         public new static Config Config { get; private set; }
         internal static ManualLogSource Log;
 
@@ -34,10 +31,12 @@ namespace LCVR
 
     public class Config
     {
+        public ConfigEntry<bool> DisableVR { get; }
         public ConfigEntry<float> CameraResolution { get; }
 
         public Config(ConfigFile file)
         {
+            DisableVR = file.Bind("General", "DisableVR", false, "Play the round without VR.");
             CameraResolution = file.Bind("Rendering", "CameraResolution", 1f,
                 new ConfigDescription("Resolution scale of the VR eye textures.", new AcceptableValueRange<float>(0.05f, 1.5f)));
             CameraResolution.SettingChanged += (_, _) =>

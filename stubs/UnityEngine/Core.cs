@@ -675,7 +675,12 @@ namespace UnityEngine
 
     public partial class RectTransform : Transform
     {
-        public Vector2 anchoredPosition { get; set; }
+        // With the default centred anchors and pivot, the anchored position is the local position's x and y.
+        public Vector2 anchoredPosition
+        {
+            get => new Vector2(localPosition.x, localPosition.y);
+            set => localPosition = new Vector3(value.x, value.y, localPosition.z);
+        }
         public Vector2 sizeDelta { get; set; }
     }
 
