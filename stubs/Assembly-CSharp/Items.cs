@@ -97,7 +97,6 @@ public partial class RagdollGrabbableObject : GrabbableObject
 
 public partial class DeadBodyInfo : MonoBehaviour
 {
-    public PlayerControllerB playerScript;
     public Rigidbody[] bodyParts = new Rigidbody[0];
     public Rigidbody attachedLimb;
     public GrabbableObject grabBodyObject;

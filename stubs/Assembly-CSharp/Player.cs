@@ -157,6 +157,6 @@ namespace Dissonance
     {
         public VoicePlayerState(string name) { Name = name; }
 
-        public string Name { get; set; }
+        public string Name { get; }
     }
 }

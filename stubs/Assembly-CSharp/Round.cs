@@ -86,7 +86,6 @@ public partial class ShipBuildModeManager : MonoBehaviour
 {
     public static ShipBuildModeManager Instance;
 
-    public bool InBuildMode;
     // Stand-in: the argument of every CancelBuildMode call, in order.
     public List<bool> cancelRequests = new List<bool>();
 
@@ -94,10 +93,9 @@ public partial class ShipBuildModeManager : MonoBehaviour
     private void OnDestroy() { if (ReferenceEquals(Instance, this)) Instance = null; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CancelBuildMode(bool cancelBeforePlacement = true)
+    public void CancelBuildMode(bool cancelBeforePlacement)
     {
         cancelRequests.Add(cancelBeforePlacement);
-        InBuildMode = false;
     }
 }
 
@@ -129,7 +127,7 @@ public static class GameHost
     static Shader lit, skin;
 
     // Builds the round (its Start runs on the next Engine.Step). An earlier round's objects are destroyed.
-    public static StartOfRound StartRound(int playerCount = 4)
+    public static StartOfRound StartRound(int playerCount)
     {
         foreach (var old in roundObjects)
             if (old != null)

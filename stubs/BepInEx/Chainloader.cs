@@ -32,7 +32,6 @@ namespace BepInEx.Bootstrap
                     var info = PluginInfo.For(type);
                     if (info == null)
                         continue;
-                    info.Location = path;
                     string guid = info.Metadata.GUID;
                     if (found.ContainsKey(guid) || PluginInfos.ContainsKey(guid))
                     {

@@ -19,10 +19,7 @@ namespace BepInEx.Configuration
         public string Key { get; }
 
         public bool Equals(ConfigDefinition other) => other is not null && other.Section == Section && other.Key == Key;
-        public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
         public override int GetHashCode() => (Section, Key).GetHashCode();
-        public static bool operator ==(ConfigDefinition a, ConfigDefinition b) => a is null ? b is null : a.Equals(b);
-        public static bool operator !=(ConfigDefinition a, ConfigDefinition b) => !(a == b);
         public override string ToString() => Section + "." + Key;
     }
 
@@ -40,16 +37,13 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) => ValueType = valueType;
-
-        public Type ValueType { get; }
         public abstract object Clamp(object value);
         public abstract string ToDescriptionString();
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0)
                 throw new ArgumentException("maxValue is below minValue");

@@ -7,9 +7,7 @@ namespace BepInEx.Logging
     {
         Error,
         Warning,
-        Message,
         Info,
-        Debug,
     }
 
     public static class Logger
@@ -31,8 +29,6 @@ namespace BepInEx.Logging
 
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

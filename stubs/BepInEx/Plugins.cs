@@ -13,10 +13,7 @@ namespace BepInEx
     {
         static Paths() => Assign(Path.Combine(Directory.GetCurrentDirectory(), "BepInEx"));
 
-        public static string BepInExRootPath { get; private set; }
         public static string ConfigPath { get; private set; }
-        public static string PluginPath { get; private set; }
-        public static string PatcherPluginPath { get; private set; }
 
         // Stand-in only: points the loader at a BepInEx folder and creates its config folder.
         public static void SetRoot(string bepInExRoot)
@@ -25,13 +22,7 @@ namespace BepInEx
             Directory.CreateDirectory(ConfigPath);
         }
 
-        private static void Assign(string root)
-        {
-            BepInExRootPath = root;
-            ConfigPath = Path.Combine(root, "config");
-            PluginPath = Path.Combine(root, "plugins");
-            PatcherPluginPath = Path.Combine(root, "patchers");
-        }
+        private static void Assign(string root) => ConfigPath = Path.Combine(root, "config");
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
@@ -58,7 +49,7 @@ namespace BepInEx
             SoftDependency = 2,
         }
 
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags)
         {
             this.DependencyGUID = DependencyGUID;
             this.Flags = Flags;
@@ -72,7 +63,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
         public IEnumerable<BepInDependency> Dependencies { get; internal set; }
 
         internal static PluginInfo For(Type type)
@@ -83,7 +73,6 @@ namespace BepInEx
             return new PluginInfo
             {
                 Metadata = metadata,
-                Location = type.Assembly.Location,
                 Dependencies = type.GetCustomAttributes(typeof(BepInDependency), true).Cast<BepInDependency>().ToArray(),
             };
         }
@@ -101,12 +90,10 @@ namespace BepInEx
             if (!Chainloader.PluginInfos.TryGetValue(fresh.Metadata.GUID, out var info) || info.Instance != null)
                 info = fresh;
             info.Instance = this;
-            Info = info;
             Logger = BepInEx.Logging.Logger.CreateLogSource(info.Metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.Metadata.GUID + ".cfg"), false);
         }
 
-        public PluginInfo Info { get; }
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
     }

@@ -28,7 +28,7 @@ namespace LCVR.Input
             this.hand = hand;
         }
 
-        // Curls from the controller's buttons: trigger → index, grip → middle, ring, pinky, thumb rest → thumb.
+        // Curls from the controller's buttons: trigger → index, grip → middle, ring, pinky; the thumb stays open.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void UpdateCurls()
         {
@@ -40,7 +40,7 @@ namespace LCVR.Input
             }
             indexFinger.curl = Clamp(buttons.Trigger);
             middleFinger.curl = ringFinger.curl = pinkyFinger.curl = Clamp(buttons.Grip);
-            thumbFinger.curl = buttons.ThumbTouch ? 1f : 0f;
+            thumbFinger.curl = 0f;
         }
 
         static float Clamp(float v) => v < 0f ? 0f : v > 1f ? 1f : v;
@@ -51,7 +51,6 @@ namespace LCVR.Input
     {
         public float Trigger;
         public float Grip;
-        public bool ThumbTouch;
     }
 
     public static class Controllers

@@ -103,17 +103,13 @@ namespace LCVR.Physics.Interactions
         public enum Actor : int
         {
             None,
-            Local,
             VR,
-            Other,
             Released,
         }
 
         public enum TriggerDirection
         {
             None,
-            Pull,
-            Push,
         }
 
         public Actor currentActor;

@@ -15,8 +15,6 @@ namespace LCVR.Managers
         public struct Vibration
         {
             public XRNode node;
-            public float amplitude;
-            public float seconds;
         }
 
         public static VRSession Instance { get; private set; }
@@ -84,7 +82,7 @@ namespace LCVR.Managers
 
         public static bool VibrateController(XRNode node, float amplitude, float seconds)
         {
-            Vibrations.Add(new Vibration { node = node, amplitude = amplitude, seconds = seconds });
+            Vibrations.Add(new Vibration { node = node });
             return true;
         }
 
@@ -106,16 +104,12 @@ namespace LCVR.Managers
 
     public static class SpectatingManager
     {
-        // Stand-in: the VR player the last teleport went to.
-        public static VRNetPlayer LastTeleportTarget;
-
         // Moves the (spectating) local player to a VR player's body.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void TeleportToPlayer(PlayerControllerB player)
         {
             if (!NetworkSystem.Instance.TryGetPlayer((ushort)player.playerClientId, out var vrPlayer))
                 return;
-            LastTeleportTarget = vrPlayer;
             var local = StartOfRound.Instance.localPlayerController;
             local.transform.position = vrPlayer.transform.position;
         }

@@ -16,7 +16,6 @@ namespace LCVR.Networking
     {
         HandshakeRequest,
         HandshakeResponse,
-        RigData,
         Channel,
     }
 
@@ -29,13 +28,6 @@ namespace LCVR.Networking
     public struct ClientInfo
     {
         public ushort Id;
-        public string Name;
-
-        public ClientInfo(ushort id, string name)
-        {
-            Id = id;
-            Name = name;
-        }
     }
 
     public class NetworkSystem : MonoBehaviour
@@ -95,7 +87,7 @@ namespace LCVR.Networking
         public void AddClient(ushort voiceId, PlayerControllerB player, bool inVR)
         {
             string name = player != null && player.voicePlayerState != null ? player.voicePlayerState.Name : null;
-            clients[voiceId] = new ClientInfo(voiceId, name);
+            clients[voiceId] = new ClientInfo { Id = voiceId };
             if (name != null)
                 playerIdByName[name] = voiceId;
             if (inVR)
@@ -120,15 +112,6 @@ namespace LCVR.Networking
 
         // Stand-in deliveries: a packet from a remote voice id.
         public void DeliverHandshakeRequest(ushort sender, ushort protocol) => HandleHandshakeRequest(sender, protocol);
-
-        public void DeliverHandshakeResponse(ushort sender, bool inVR)
-        {
-            if (!clients.TryGetValue(sender, out var client))
-                return;
-            subscribers.Add(sender);
-            if (inVR && !players.ContainsKey(sender))
-                AddVRPlayer(sender, FindPlayerByVoiceName(client.Name));
-        }
 
         public void DeliverRig(ushort sender, VRNetPlayer.Rig rig)
         {
@@ -207,14 +190,6 @@ namespace LCVR.Networking
             var existing = player.GetComponent<VRNetPlayer>();
             players[voiceId] = existing != null ? existing : player.gameObject.AddComponent<VRNetPlayer>();
         }
-
-        private static PlayerControllerB FindPlayerByVoiceName(string name)
-        {
-            var round = StartOfRound.Instance;
-            if (round == null || name == null)
-                return null;
-            return round.allPlayerScripts.FirstOrDefault(p => p != null && p.voicePlayerState != null && p.voicePlayerState.Name == name);
-        }
     }
 
     public class Channel
@@ -249,11 +224,11 @@ namespace LCVR.Networking
     // A remote VR player's avatar: controllers, head and fingers from the rig packets it receives.
     public class VRNetPlayer : MonoBehaviour
     {
-        // One rig sample. Hand poses are local to the player; finger curls are thumb to pinky.
+        // One rig sample. Hand positions are local to the player (hands are not turned); finger curls are thumb to pinky.
         public struct Rig
         {
-            public Vector3 leftHandPosition, leftHandEulers;
-            public Vector3 rightHandPosition, rightHandEulers;
+            public Vector3 leftHandPosition;
+            public Vector3 rightHandPosition;
             public Vector3 cameraEulers;
             public Vector3 modelOffset;
             public float[] leftFingerCurls, rightFingerCurls;
@@ -290,9 +265,9 @@ namespace LCVR.Networking
         public void OnRigDataReceived(Rig rig)
         {
             leftController.localPosition = rig.leftHandPosition;
-            leftController.localRotation = Quaternion.Euler(rig.leftHandEulers);
+            leftController.localRotation = Quaternion.identity;
             rightController.localPosition = rig.rightHandPosition;
-            rightController.localRotation = Quaternion.Euler(rig.rightHandEulers);
+            rightController.localRotation = Quaternion.identity;
             cameraEulers = rig.cameraEulers;
             modelOffset = rig.modelOffset;
             SetCurls(LeftFingerCurler, rig.leftFingerCurls);

@@ -90,16 +90,14 @@ namespace LCVR.Patches
     [HarmonyPatch]
     public static class UniversalPlayerControllerPatches
     {
-        // Stand-in: the name of the item each player last switched to.
-        public static readonly Dictionary<PlayerControllerB, string> HeldItemNames = new Dictionary<PlayerControllerB, string>();
-
         [HarmonyPatch(typeof(PlayerControllerB), nameof(PlayerControllerB.SwitchToItemSlot))]
         [HarmonyPostfix]
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void SwitchedToItemSlot(PlayerControllerB __instance)
         {
             var item = __instance.currentlyHeldObjectServer;
-            HeldItemNames[__instance] = item != null ? ItemData.Of(item).name : null;
+            if (item != null)
+                ItemData.Of(item); // throws when the item data is missing or destroyed
         }
     }
 
@@ -132,10 +130,6 @@ namespace LCVR.Patches.Items
     [HarmonyPatch]
     public static class FlashlightItemPatches
     {
-        // Stand-in: the VR player a switched flashlight was last aimed for, and the last VR holder that pocketed a lit one.
-        public static VRNetPlayer LastSwitchedFor;
-        public static PlayerControllerB LastPocketedByVR;
-
         // A VR holder's flashlight shines where their hand points.
         [HarmonyPatch(typeof(FlashlightItem), nameof(FlashlightItem.SwitchFlashlight))]
         [HarmonyPostfix]
@@ -147,7 +141,6 @@ namespace LCVR.Patches.Items
             if (!NetworkSystem.Instance.TryGetPlayer((ushort)__instance.playerHeldBy.playerClientId, out var player))
                 return;
             __instance.transform.rotation = player.Bones.RightHand.rotation;
-            LastSwitchedFor = player;
         }
 
         // A VR holder pocketing a lit flashlight keeps it as their helmet light.
@@ -159,7 +152,6 @@ namespace LCVR.Patches.Items
             if (!NetworkSystem.Instance.IsInVR((ushort)__instance.playerHeldBy.playerClientId))
                 return;
             __instance.usingPlayerHelmetLight = __instance.isBeingUsed;
-            LastPocketedByVR = __instance.playerHeldBy;
         }
     }
 }

@@ -7,9 +7,6 @@ namespace UnityEngine
 
     public partial class AudioSource : Behaviour
     {
-        public AudioClip clip { get; set; }
-        public float volume { get; set; } = 1f;
-
         // Stand-in: every one-shot played, with its volume scale.
         public List<(AudioClip clip, float volumeScale)> playedClips = new List<(AudioClip, float)>();
 
@@ -22,8 +19,6 @@ namespace UnityEngine
             }
             playedClips.Add((clip, volumeScale));
         }
-
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
 
         protected internal override Object CloneForInstantiate()
         {

@@ -9,14 +9,6 @@ namespace UnityEngine
 {
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
         HideAndDontSave = 61,
     }
 
@@ -44,9 +36,7 @@ namespace UnityEngine
 
         public int GetInstanceID() => instanceId;
 
-        public static void Destroy(Object obj) => Destroy(obj, 0f);
-
-        public static void Destroy(Object obj, float t)
+        public static void Destroy(Object obj)
         {
             if (obj is object && !obj.destroyed && !pendingDestroy.Contains(obj))
             {
@@ -92,8 +82,6 @@ namespace UnityEngine
 
         protected internal virtual Object CloneForInstantiate() => (Object)MemberwiseClone();
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
-
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             if (original == null)
@@ -125,8 +113,6 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType(typeof(T), false).Cast<T>().ToArray();
 
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-
         public static Object[] FindObjectsOfType(Type type, bool includeInactive)
         {
             return live.Where(o => !o.destroyed && type.IsInstanceOfType(o) &&
@@ -155,11 +141,9 @@ namespace UnityEngine
 
     public partial class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-
-        public static ScriptableObject CreateInstance(Type type)
+        public static T CreateInstance<T>() where T : ScriptableObject
         {
-            var instance = (ScriptableObject)Activator.CreateInstance(type, true);
+            var instance = (T)Activator.CreateInstance(typeof(T), true);
             Messages.Call(instance, "Awake");
             Messages.Call(instance, "OnEnable");
             return instance;
@@ -171,10 +155,6 @@ namespace UnityEngine
         [ThreadStatic] internal static GameObject constructing;
         internal readonly List<Component> components = new List<Component>();
         private bool active = true;
-
-        public GameObject() : this("New Game Object")
-        {
-        }
 
         public GameObject(string name) : this(name, Type.EmptyTypes)
         {
@@ -299,10 +279,6 @@ namespace UnityEngine
             return component != null;
         }
 
-        public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
-
-        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Hierarchy()
@@ -422,9 +398,6 @@ namespace UnityEngine
         public bool CompareTag(string tag) => owner.CompareTag(tag);
         public T GetComponent<T>() => owner.GetComponent<T>();
         public Component GetComponent(Type type) => owner.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
-        public T[] GetComponents<T>() => owner.GetComponents<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
 
@@ -509,24 +482,6 @@ namespace UnityEngine
             coroutine.Advance();
             return coroutine;
         }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine is object)
-            {
-                routine.done = true;
-                coroutines.Remove(routine);
-            }
-        }
-
-        public void StopAllCoroutines()
-        {
-            foreach (Coroutine c in coroutines)
-            {
-                c.done = true;
-            }
-            coroutines.Clear();
-        }
     }
 
     public partial class Transform : Component, IEnumerable
@@ -557,7 +512,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => localPos; set => localPos = value; }
         public Quaternion localRotation { get => localRot; set => localRot = value.normalized; }
         public Vector3 localScale { get => localScl; set => localScl = value; }
-        public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRot = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -575,17 +529,12 @@ namespace UnityEngine
 
         public Vector3 lossyScale => parentTransform is null ? localScl : Vector3.Scale(parentTransform.lossyScale, localScl);
 
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
 
-        public Transform parent
-        {
-            get => parentTransform;
-            set => SetParent(value, true);
-        }
+        public Transform parent => parentTransform;
 
-        public Transform root => parentTransform is null ? this : parentTransform.root;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
 
@@ -609,18 +558,6 @@ namespace UnityEngine
                 Vector3 p = parent is null ? Vector3.one : parent.lossyScale;
                 localScl = new Vector3(scale.x / p.x, scale.y / p.y, scale.z / p.z);
             }
-        }
-
-        public bool IsChildOf(Transform parent)
-        {
-            for (Transform t = this; t is object; t = t.parentTransform)
-            {
-                if (ReferenceEquals(t, parent))
-                {
-                    return true;
-                }
-            }
-            return false;
         }
 
         public Transform Find(string n)
@@ -651,15 +588,12 @@ namespace UnityEngine
         }
 
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
             this.position = position;
             this.rotation = rotation;
         }
-
-        public void LookAt(Transform target) => LookAt(target.position);
 
         public void LookAt(Vector3 worldPosition)
         {
@@ -692,10 +626,6 @@ namespace UnityEngine
     {
         internal readonly float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
-    }
-
-    public sealed partial class WaitForEndOfFrame : YieldInstruction
-    {
     }
 
     public sealed partial class Coroutine : YieldInstruction
@@ -771,18 +701,15 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float realtimeSinceStartup { get; internal set; }
         public static int frameCount { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
     }
 
     // The one public frame step: the caller picks the delta, so runs are repeatable.
     public static partial class Engine
     {
         public static event Action FrameStarting;
-        public static event Action FrameEnded;
 
-        public static void Run(float seconds, float deltaTime = 1f / 90f)
+        public static void Run(float seconds, float deltaTime)
         {
             int frames = Mathf.Max(1, Mathf.RoundToInt(seconds / deltaTime));
             for (int i = 0; i < frames; i++)
@@ -795,9 +722,8 @@ namespace UnityEngine
         {
             Time.frameCount++;
             Time.unscaledDeltaTime = deltaTime;
-            Time.deltaTime = deltaTime * Time.timeScale;
+            Time.deltaTime = deltaTime;
             Time.unscaledTime += deltaTime;
-            Time.realtimeSinceStartup += deltaTime;
             Time.time += Time.deltaTime;
             FrameStarting?.Invoke();
 
@@ -832,7 +758,6 @@ namespace UnityEngine
             {
                 Messages.Call(b, "LateUpdate");
             }
-            FrameEnded?.Invoke();
             Object.FlushDestroyed();
         }
 
@@ -876,7 +801,6 @@ namespace UnityEngine
     public static partial class Debug
     {
         public static void Log(object message) => Console.Out.WriteLine("[Info   :   Unity Log] " + message);
-        public static void LogWarning(object message) => Console.Out.WriteLine("[Warning:   Unity Log] " + message);
         public static void LogError(object message) => Console.Out.WriteLine("[Error  :   Unity Log] " + message);
         public static void LogException(Exception exception) => LogError(exception);
     }

@@ -78,7 +78,6 @@ namespace UnityEngine.XR.OpenXR
             }
 
             InstanceHandle = nextHandle++;
-            XRSettings.enabled = true;
             Debug.Log("OpenXR instance created; extensions: " + string.Join(" ", enabledExtensions));
             foreach (OpenXRFeature f in enabled)
             {
@@ -147,7 +146,6 @@ namespace UnityEngine.XR.OpenXR
             activeFeatures.Clear();
             enabledExtensions.Clear();
             InstanceHandle = 0;
-            XRSettings.enabled = false;
             Debug.Log("OpenXR instance destroyed");
         }
 
@@ -347,7 +345,6 @@ namespace System.Runtime.InteropServices
     internal sealed class UnmanagedCallersOnlyAttribute : Attribute
     {
         public Type[] CallConvs;
-        public string EntryPoint;
     }
 }
 

@@ -18,7 +18,7 @@ namespace UnityEngine
                 if (found && distance >= hitInfo.distance)
                     continue;
                 var point = ray.GetPoint(distance);
-                hitInfo = new RaycastHit { collider = collider, point = point, distance = distance, normal = FaceNormal(box, point) };
+                hitInfo = new RaycastHit { collider = collider, point = point, distance = distance };
                 found = true;
             }
             return found;
@@ -42,27 +42,13 @@ namespace UnityEngine
 
         static Collider[] Candidates(int layerMask) => Array.FindAll(Object.FindObjectsOfType<Collider>(),
             c => c.enabled && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0);
-
-        static Vector3 FaceNormal(Bounds box, Vector3 p)
-        {
-            Vector3 lo = box.min, hi = box.max;
-            float[] d = { p.x - lo.x, hi.x - p.x, p.y - lo.y, hi.y - p.y, p.z - lo.z, hi.z - p.z };
-            int best = 0;
-            for (int i = 1; i < 6; i++)
-                if (d[i] < d[best]) best = i;
-            float s = best % 2 == 0 ? -1f : 1f;
-            return best < 2 ? new Vector3(s, 0f, 0f) : best < 4 ? new Vector3(0f, s, 0f) : new Vector3(0f, 0f, s);
-        }
     }
 
     public partial struct RaycastHit
     {
         public Collider collider { get; set; }
         public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
     public partial struct LayerMask
@@ -76,30 +62,12 @@ namespace UnityEngine
             names[9] = "InteractableObject"; names[11] = "Colliders"; names[18] = "PlayerRagdoll"; names[25] = "Terrain";
         }
 
-        int m_Mask;
-        public int value { get => m_Mask; set => m_Mask = value; }
-
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
-
         public static int NameToLayer(string layerName) => Array.IndexOf(names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
-
-        public static int GetMask(params string[] layerNames)
-        {
-            int mask = 0;
-            foreach (var name in layerNames)
-            {
-                int layer = NameToLayer(name);
-                if (layer >= 0) mask |= 1 << layer;
-            }
-            return mask;
-        }
     }
 
     public partial class Collider : Component
     {
-        public bool enabled { get; set; } = true;
+        public bool enabled { get; } = true;
         // World-space axis-aligned box; the base collider is a point at its transform.
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
@@ -127,14 +95,11 @@ namespace UnityEngine
 
     public partial class Rigidbody : Component
     {
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public bool isKinematic { get; set; }
+        public Vector3 position => transform.position;
     }
 
     public partial class CharacterController : Collider
     {
         public bool isGrounded { get; set; }
-
-        public void Move(Vector3 motion) => transform.position += motion;
     }
 }

@@ -6,7 +6,7 @@ namespace UnityEngine
 {
     public static partial class QualitySettings
     {
-        public static RenderPipelineAsset renderPipeline { get; set; } = new HDRenderPipelineAsset { name = "HDRenderPipelineAsset" };
+        public static RenderPipelineAsset renderPipeline { get; } = new HDRenderPipelineAsset { name = "HDRenderPipelineAsset" };
     }
 }
 
@@ -14,11 +14,8 @@ namespace UnityEngine.Rendering
 {
     public static partial class GraphicsSettings
     {
-        public static RenderPipelineAsset defaultRenderPipeline { get; set; } = QualitySettings.renderPipeline;
-
-        // The quality level's asset wins over the project-wide default.
-        public static RenderPipelineAsset currentRenderPipeline =>
-            QualitySettings.renderPipeline != null ? QualitySettings.renderPipeline : defaultRenderPipeline;
+        // The quality level's asset (there is no other).
+        public static RenderPipelineAsset currentRenderPipeline => QualitySettings.renderPipeline;
     }
 
     public abstract partial class RenderPipelineAsset : ScriptableObject

@@ -7,9 +7,9 @@ namespace UnityEngine
     public partial class Terrain : Behaviour
     {
         public TerrainData terrainData { get; set; }
-        public bool drawHeightmap { get; set; } = true;
-        public bool drawTreesAndFoliage { get; set; } = true;
-        public uint renderingLayerMask { get; set; } = 1;
+        public bool drawHeightmap { get; } = true;
+        public bool drawTreesAndFoliage { get; } = true;
+        public uint renderingLayerMask { get; } = 1;
 
         // The first enabled terrain on an active object.
         public static Terrain activeTerrain => Array.Find(FindObjectsOfType<Terrain>(), t => t.isActiveAndEnabled);
@@ -26,7 +26,7 @@ namespace UnityEngine
     public partial class TerrainData : Object
     {
         int m_HeightmapResolution;
-        int m_AlphamapResolution;
+        int m_AlphamapResolution = 16;
         float[,] heights;
         bool[,] holes;
         float[,,] alphamaps = new float[0, 0, 0];
@@ -37,10 +37,9 @@ namespace UnityEngine
         public TerrainData()
         {
             heightmapResolution = 33;
-            alphamapResolution = 16;
         }
 
-        public Vector3 size { get; set; } = new Vector3(1000f, 600f, 1000f);
+        public Vector3 size { get; } = new Vector3(1000f, 600f, 1000f);
 
         public int heightmapResolution
         {
@@ -68,14 +67,6 @@ namespace UnityEngine
             return result;
         }
 
-        public void SetHeights(int xBase, int yBase, float[,] heights)
-        {
-            Check(xBase, yBase, heights.GetLength(1), heights.GetLength(0), m_HeightmapResolution, m_HeightmapResolution);
-            for (int z = 0; z < heights.GetLength(0); z++)
-                for (int x = 0; x < heights.GetLength(1); x++)
-                    this.heights[yBase + z, xBase + x] = Mathf.Clamp01(heights[z, x]);
-        }
-
         public bool[,] GetHoles(int xBase, int yBase, int width, int height)
         {
             Check(xBase, yBase, width, height, holesResolution, holesResolution);
@@ -94,17 +85,6 @@ namespace UnityEngine
                     this.holes[yBase + z, xBase + x] = holes[z, x];
         }
 
-        // Changing it resets the alphamaps to the first layer.
-        public int alphamapResolution
-        {
-            get => m_AlphamapResolution;
-            set
-            {
-                m_AlphamapResolution = Math.Max(1, value);
-                Resize(layers.Length, false);
-            }
-        }
-
         public int alphamapWidth => m_AlphamapResolution;
         public int alphamapHeight => m_AlphamapResolution;
         public int alphamapLayers => alphamaps.GetLength(2);
@@ -116,7 +96,7 @@ namespace UnityEngine
             set
             {
                 layers = value != null ? (TerrainLayer[])value.Clone() : new TerrainLayer[0];
-                Resize(layers.Length, true);
+                Resize(layers.Length);
             }
         }
 
@@ -157,11 +137,11 @@ namespace UnityEngine
 
         public int treeInstanceCount => trees.Length;
 
-        void Resize(int layerCount, bool keep)
+        void Resize(int layerCount)
         {
             int r = m_AlphamapResolution;
             var next = new float[r, r, layerCount];
-            int kept = keep ? Math.Min(layerCount, alphamaps.GetLength(2)) : 0;
+            int kept = Math.Min(layerCount, alphamaps.GetLength(2));
             for (int j = 0; j < r; j++)
                 for (int i = 0; i < r; i++)
                 {

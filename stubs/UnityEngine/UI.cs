@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine's UI: canvases, images and TextMeshPro text (plain data, nothing is drawn).
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { WorldSpace }
 
     public partial class Canvas : Behaviour
     {
@@ -15,9 +15,9 @@ namespace UnityEngine
 
     public partial class CanvasGroup : Behaviour
     {
-        public float alpha { get; set; } = 1f;
-        public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
+        public float alpha { get; set; }
+        public bool interactable { get; set; }
+        public bool blocksRaycasts { get; set; }
     }
 }
 
@@ -25,26 +25,24 @@ namespace UnityEngine.UI
 {
     public partial class Image : Behaviour
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public enum Origin360 { Bottom, Right, Top, Left }
-
-        float m_FillAmount = 1f;
+        public enum Type { Filled }
+        public enum FillMethod { Radial360 }
+        public enum Origin360 { Top }
 
         // Like a canvas, an image lives on a RectTransform.
         public Image() => EnsureRect(gameObject);
         void Awake() => EnsureRect(gameObject);
 
         public Sprite sprite { get; set; }
-        public Color color { get; set; } = Color.white;
+        public Color color { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
         public bool preserveAspect { get; set; }
         public Type type { get; set; }
-        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
+        public FillMethod fillMethod { get; set; }
         public int fillOrigin { get; set; }
-        public bool fillClockwise { get; set; } = true;
-        public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
-        public bool raycastTarget { get; set; } = true;
+        public bool fillClockwise { get; set; }
+        public float fillAmount { get; set; }
+        public bool raycastTarget { get; set; }
 
         internal static void EnsureRect(GameObject owner)
         {
@@ -60,11 +58,8 @@ namespace TMPro
 
     public partial class TMP_Text : Behaviour
     {
-        public string text { get; set; } = "";
         public Material fontSharedMaterial { get; set; }
     }
-
-    public partial class TextMeshPro : TMP_Text { }
 
     public partial class TextMeshProUGUI : TMP_Text { }
 
