@@ -264,6 +264,17 @@ public class ShaderTests
     }
 
     [Fact]
+    public void FixInteriorsOffLeavesTheGeneratedInteriorAlone()
+    {
+        string root = World.NewFolder();
+        File.WriteAllText(Path.Combine(root, "config", "jalviria.lcvrfixes.cfg"), "[Shaders]\nFixInteriors = false\n");
+        string log = World.RunHost(root);
+        Assert.Contains("Game shaders from player prefab", log);
+        Assert.DoesNotContain("Interior:", log);
+        Assert.Contains("Interior: switched 0 material(s) on 1 renderers", World.RunHost(World.NewFolder()));
+    }
+
+    [Fact]
     public void OutsideVRItDoesNothing()
     {
         string root = World.NewFolder();

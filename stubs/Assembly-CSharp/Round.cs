@@ -155,6 +155,11 @@ public static class GameHost
 
         var manager = Root("RoundManager").AddComponent<RoundManager>();
         manager.dungeonGenerator = manager.gameObject.AddComponent<DunGen.RuntimeDungeon>();
+        // The interior generated with the round: one tile on the game's lit shader.
+        var interior = Root("Interior");
+        interior.AddComponent<MeshRenderer>().sharedMaterials = new[] { new Material(lit) { name = "Wall" } };
+        manager.dungeonGenerator.Generator.Root = interior;
+        manager.dungeonCompletedGenerating = true;
         Root("ShipBuildModeManager").AddComponent<ShipBuildModeManager>();
         return round;
     }
