@@ -251,12 +251,18 @@ public class ShaderTests
         }
     }
 
+    // A Host boot in its own process with one config file written first; returns its log.
+    static string BootWith(string configFile, string text)
+    {
+        string root = World.NewFolder();
+        File.WriteAllText(Path.Combine(root, "config", configFile), text);
+        return World.RunHost(root);
+    }
+
     [Fact]
     public void DisabledByConfigLogsSoAndChangesNothing()
     {
-        string root = World.NewFolder();
-        File.WriteAllText(Path.Combine(root, "config", "jalviria.lcvrfixes.cfg"), "[Shaders]\nEnabled = false\n");
-        string log = World.RunHost(root);
+        string log = BootWith("jalviria.lcvrfixes.cfg", "[Shaders]\nEnabled = false\n");
         Assert.Contains("Disabled by config", log);
         Assert.Contains("Started VR", log);
         Assert.DoesNotContain("Game shaders from player prefab", log);
@@ -266,9 +272,7 @@ public class ShaderTests
     [Fact]
     public void FixInteriorsOffLeavesTheGeneratedInteriorAlone()
     {
-        string root = World.NewFolder();
-        File.WriteAllText(Path.Combine(root, "config", "jalviria.lcvrfixes.cfg"), "[Shaders]\nFixInteriors = false\n");
-        string log = World.RunHost(root);
+        string log = BootWith("jalviria.lcvrfixes.cfg", "[Shaders]\nFixInteriors = false\n");
         Assert.Contains("Game shaders from player prefab", log);
         Assert.DoesNotContain("Interior:", log);
         Assert.Contains("Interior: switched 0 material(s) on 1 renderers", World.RunHost(World.NewFolder()));
@@ -277,9 +281,7 @@ public class ShaderTests
     [Fact]
     public void OutsideVRItDoesNothing()
     {
-        string root = World.NewFolder();
-        File.WriteAllText(Path.Combine(root, "config", "io.daxcess.lcvr.cfg"), "[General]\nDisableVR = true\n");
-        string log = World.RunHost(root);
+        string log = BootWith("io.daxcess.lcvr.cfg", "[General]\nDisableVR = true\n");
         Assert.Contains("Not running in VR, doing nothing", log);
         Assert.DoesNotContain("Started VR", log);
         Assert.DoesNotContain("Game shaders from player prefab", log);
