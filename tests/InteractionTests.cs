@@ -245,8 +245,9 @@ public class InteractionTests
         Player.quickMenuManager.isMenuOpen = false;
         Away();
         Tip(-20f, 0f);
-        while (Player.currentItemSlot != 1)
+        for (float end = Time.time + 1f; Player.currentItemSlot != 1 && Time.time < end;)
             World.Frame();
+        Assert.Equal(1, Player.currentItemSlot);
         // Past the game's 0.3 s switch timer, still within the 0.4 s cooldown.
         float switched = Time.time;
         Away(switched + 0.31f);

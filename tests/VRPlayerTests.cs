@@ -170,6 +170,7 @@ public class VRPlayerTests
             left.position = shoulder + dir * 0.56f;
             Vector3 placed = left.localPosition;
             World.Frame();
+            Near(0.501f, Vector3.Distance(bones.LocalLeftUpperArm.position, bones.LocalLeftHand.position));
             Near(0.501f, Vector3.Distance(shoulder, target.position));
             Near(0f, Vector3.Angle(dir, target.position - shoulder), 0.1f);
             Near(0f, Vector3.Distance(bones.LeftHand.position, target.position));

@@ -78,12 +78,15 @@ namespace LCVR.Player
         public Vector3 headBodyPositionOffset;
         public Transform leftUpperArm, leftLowerArm, leftHand, rightUpperArm, rightLowerArm, rightHand;
         public Transform leftTarget, rightTarget;
+        internal Transform leftController, rightController;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void LateUpdate()
         {
             if (head != null)
                 transform.position = head.position + headBodyPositionOffset;
+            leftTarget.parent.SetPositionAndRotation(leftController.position, leftController.rotation);
+            rightTarget.parent.SetPositionAndRotation(rightController.position, rightController.rotation);
             Solve(leftUpperArm, leftLowerArm, leftHand, leftTarget, -1f);
             Solve(rightUpperArm, rightLowerArm, rightHand, rightTarget, 1f);
         }
@@ -178,6 +181,8 @@ namespace LCVR.Player
             tracker.rightUpperArm = ru; tracker.rightLowerArm = rl; tracker.rightHand = rh;
             tracker.leftTarget = LeftHandVRTarget;
             tracker.rightTarget = RightHandVRTarget;
+            tracker.leftController = leftController.transform;
+            tracker.rightController = rightController.transform;
             return tracker;
         }
 
