@@ -86,7 +86,7 @@ namespace LCVRFixes
                 if (state.rawOffset.magnitude > 0.25f && newOffset.magnitude < state.rawOffset.magnitude * 0.4f)
                 {
                     // A step down of the body offset was just applied in one frame, i.e. a burst: the distance moved since the previous packet.
-                    state.pending += state.rawOffset - newOffset;
+                    state.pending = PendingOffset(__instance, state) + state.rawOffset - newOffset;
                     // Each new burst moves the root and restarts the one-second window, even if an
                     // earlier burst is still being eased out.
                     state.pendingRoot = __instance.transform.position;

@@ -78,13 +78,13 @@ internal static class RemoteHands
 
             var offset = (Vector3)modelOffset.GetValue(__instance);
             // A collapse means the old offset was over 0.25 m and the new one is under 40% of it.
-            // Example: 0.5 m falling to 0.1 m carries a 0.4 m gap. Gaps add up, and the start
-            // point and timer restart.
+            // Example: 0.5 m falling to 0.1 m carries a 0.4 m gap. What is left of an earlier gap
+            // adds to it, and the start point and timer restart.
             if (state.rawOffset.magnitude > 0.25f && offset.magnitude < state.rawOffset.magnitude * 0.4f)
             {
                 // The offset collapsed. Instead of jumping in a single frame, carry the gap
                 // and let PendingOffset shrink it.
-                state.pending += state.rawOffset - offset;
+                state.pending = PendingOffset(__instance, state) + state.rawOffset - offset;
                 state.pendingRoot = __instance.transform.localPosition;
                 state.pendingTime = Time.time;
             }
