@@ -231,8 +231,8 @@ public class Plugin : BaseUnityPlugin
             "VR), and carry them by that part instead of always by the chest. Only you see the difference.");
 
         // Shader fix settings
-        VRShaderFix.ShaderFixer.Bind(Config, out var conformEnabled, out var conformContrast,
-                                     out var killSsao, out var enableDebugLogging);
+        VRShaderFix.ShaderFixer.Bind(Config, out var shadersEnabled, out var fixCosmetics,
+                                     out var fixItems, out var fixInteriors);
 
         // This runs only when the file didn't exist before Awake. It comes after every section is
         // bound, shader settings included.
@@ -322,7 +322,7 @@ public class Plugin : BaseUnityPlugin
         // Added last, on every start. It receives the shader entries bound earlier through the out
         // parameters.
         host.AddComponent<VRShaderFix.ShaderFixer>().Init(
-            Log, conformEnabled, conformContrast, killSsao, enableDebugLogging);
+            Log, shadersEnabled, fixCosmetics, fixItems, fixInteriors);
     }
 
     // A feature that can't apply (game update, missing API) shouldn't take the rest down with it.
