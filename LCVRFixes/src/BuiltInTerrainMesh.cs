@@ -23,11 +23,11 @@ internal static class BuiltInTerrainMesh
         var heights = data.GetHeights(0, 0, resolution, resolution);
 
         // This is the number of heightmap samples per mesh quad, chosen so no side exceeds
-        // MaxQuads. E.g. resolution 513: 512 / 255 rounds up to 3, ring = 171 quads, side = 172
+        // MaxQuads. E.g. resolution 513: 512 / 255 rounds up to 3, quadsPerSide = 171, side = 172
         // vertices.
-        int quads = Mathf.Max(1, Mathf.CeilToInt((resolution - 1) / (float)MaxQuads));
-        int ring = Mathf.CeilToInt((resolution - 1f) / quads);
-        int side = ring + 1;
+        int samplesPerQuad = Mathf.Max(1, Mathf.CeilToInt((resolution - 1) / (float)MaxQuads));
+        int quadsPerSide = Mathf.CeilToInt((resolution - 1f) / samplesPerQuad);
+        int side = quadsPerSide + 1;
         var vertices = new Vector3[side * side];
         var uvs = new Vector2[side * side];
 
@@ -35,11 +35,11 @@ internal static class BuiltInTerrainMesh
         {
             // The last row and column are clamped to the edge, so the last quad can be shorter:
             // column 171 would read sample 513 and reads 512 instead.
-            int hz = Mathf.Min(z * quads, resolution - 1);
+            int hz = Mathf.Min(z * samplesPerQuad, resolution - 1);
 
             for (int x = 0; x < side; x++)
             {
-                int hx = Mathf.Min(x * quads, resolution - 1);
+                int hx = Mathf.Min(x * samplesPerQuad, resolution - 1);
                 float u = hx / (float)(resolution - 1), v = hz / (float)(resolution - 1);
 
                 vertices[z * side + x] = new Vector3(u * size.x, heights[hz, hx] * size.y, v * size.z);
@@ -49,16 +49,16 @@ internal static class BuiltInTerrainMesh
 
         int holes = data.holesResolution;
         var holed = holes > 0 ? data.GetHoles(0, 0, holes, holes) : null;
-        var triangles = new List<int>(ring * ring * 6);
+        var triangles = new List<int>(quadsPerSide * quadsPerSide * 6);
 
-        for (int cz = 0; cz < ring; cz++)
-        for (int cx = 0; cx < ring; cx++)
+        for (int cz = 0; cz < quadsPerSide; cz++)
+        for (int cx = 0; cx < quadsPerSide; cx++)
         {
             if (holed != null)
             {
                 // the terrain's holes are left out
-                int hx = Mathf.Min(cx * quads + quads / 2, holes - 1);
-                int hz = Mathf.Min(cz * quads + quads / 2, holes - 1);
+                int hx = Mathf.Min(cx * samplesPerQuad + samplesPerQuad / 2, holes - 1);
+                int hz = Mathf.Min(cz * samplesPerQuad + samplesPerQuad / 2, holes - 1);
 
                 // GetHoles gives false where there is a hole, so such quads get no triangles.
                 if (!holed[hz, hx])

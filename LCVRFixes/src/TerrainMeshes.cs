@@ -132,10 +132,10 @@ internal static class TerrainMeshes
             bool handled = done.Contains(terrain) || busy.Contains(terrain);
             // Seen at or before the last level load and now past that frame: it survived the load
             // and skips the wait. Seen at frame 100, load at 300, now 301: converted at once.
-            bool sameFrame = levelLoadedFrame >= record.frame && Time.frameCount > levelLoadedFrame;
+            bool survivedLoad = levelLoadedFrame >= record.frame && Time.frameCount > levelLoadedFrame;
             // Handled terrains skip the wait, so they are disabled again at once if something
             // re-enables them.
-            if (!handled && !sameFrame && Time.unscaledTime - record.time < Grace)
+            if (!handled && !survivedLoad && Time.unscaledTime - record.time < Grace)
                 continue;
 
             // Captured once at queue time; Convert uses these instead of reading them later.
@@ -196,10 +196,10 @@ internal static class TerrainMeshes
                 }
 
                 // True when TerraMesh is absent, threw, or returned null.
-                bool built = mesh == null;
-                if (built)
+                bool builtIn = mesh == null;
+                if (builtIn)
                     mesh = BuiltInTerrainMesh.Build(terrain);
-                Plugin.Log.LogInfo($"Drew terrain '{name}' as a mesh so both eyes show it" + (built ? " (built-in mesh)" : ""));
+                Plugin.Log.LogInfo($"Drew terrain '{name}' as a mesh so both eyes show it" + (builtIn ? " (built-in mesh)" : ""));
             }
 
             // Marked done even when its ground wasn't drawn, so only the trees are copied.
