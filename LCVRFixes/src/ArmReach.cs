@@ -191,7 +191,7 @@ namespace LCVRFixes
             // Shoulders are estimated at 0.18 to each side of the head and 0.20 below it, turned
             // by the head's yaw only, so pitching or rolling the head does not move them. An
             // untracked hand counts as 0.
-            float ratio = Mathf.Max(
+            float reach = Mathf.Max(
                 Tracked(leftController) ? Vector3.Distance(leftController.localPosition, localHead + flat * new Vector3(-0.18f, -0.20f, 0f)) : 0f,
                 Tracked(rightController) ? Vector3.Distance(rightController.localPosition, localHead + flat * new Vector3(0.18f, -0.20f, 0f)) : 0f);
 
@@ -200,10 +200,10 @@ namespace LCVRFixes
             SaveLearned();
             // Learned reach only grows. Samples above 1.05 (MaxRealReach + 0.15) are ignored
             // rather than clamped.
-            if (ratio <= learned || ratio > MaxRealReach + 0.15f) return;
+            if (reach <= learned || reach > MaxRealReach + 0.15f) return;
             // Grows at no more than 0.1 per second of unscaled time, so going from 0.7 to 0.8
             // takes at least one second of longer samples. It never passes 0.9.
-            learned = Mathf.Min(MaxRealReach, Mathf.MoveTowards(learned, ratio, LearnRate * Time.unscaledDeltaTime));
+            learned = Mathf.Min(MaxRealReach, Mathf.MoveTowards(learned, reach, LearnRate * Time.unscaledDeltaTime));
         }
 
         /// <summary>
@@ -254,11 +254,11 @@ namespace LCVRFixes
             // hand target.
             if (twist == 0f && bend == 0f || handTarget == null) return;
             // Bend and twist are applied in the hand target's local frame
-            var handUp = handTarget.localRotation;
+            var handFrame = handTarget.localRotation;
             // Conjugating by the hand target's rotation turns bend about its X axis and twist
             // about its Y axis, in degrees.
             controller.localRotation =
-                controller.localRotation * handUp * Quaternion.Euler(bend, twist, 0f) * Quaternion.Inverse(handUp);
+                controller.localRotation * handFrame * Quaternion.Euler(bend, twist, 0f) * Quaternion.Inverse(handFrame);
         }
 
         static void Restore(Saved __state)
