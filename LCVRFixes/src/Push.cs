@@ -429,7 +429,7 @@ internal static class Push
         // Configured strength, clamped, then doubled. Example: a two hand strength of 4 gives 8,
         // and anything above 5 gives 10.
         float magnitude = Mathf.Clamp(two ? Plugin.TwoHandPushStrength.Value : Plugin.PushStrength.Value,
-            0f, two ? 5f : ReceiveTwoHandGap) * 2f;
+            0f, two ? 5f : 1.5f) * 2f;
 
         var external = local.externalForceAutoFade;
         // Adds to the horizontal force already present, then caps the sum at this push's
@@ -483,7 +483,7 @@ internal static class Push
             guarding = false;
             return;
         }
-        if (local.transform.position.y > guardStartY - ReceiveTwoHandGap)
+        if (local.transform.position.y > guardStartY - 1.5f)
         {
             // While the player is still near the starting height, the accumulated fall speed is
             // kept no lower than -30 and fall damage is cleared. A deeper drop is left to the
@@ -682,7 +682,7 @@ internal static class Push
             }
 
             // One capsule from just below the lower spine to just above the upper spine.
-            var bottom = player.lowerSpine.position - Vector3.up * TwoHandWindow;
+            var bottom = player.lowerSpine.position - Vector3.up * 0.15f;
             // The capsule runs from 0.15 m below the lower spine to 0.25 m above the upper spine,
             // with a 0.45 m radius.
             var top = player.upperSpine.position + Vector3.up * 0.25f;
