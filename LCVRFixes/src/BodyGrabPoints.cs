@@ -33,7 +33,7 @@ internal static class BodyGrabPoints
         bodySetToHold = AccessTools.FieldRefAccess<RagdollGrabbableObject, bool>("bodySetToHold");
 
         beginGrabObject = AccessTools.Method(typeof(PlayerControllerB), "BeginGrabObject")
-            ?? throw new MissingMethodException(nameof(PlayerControllerB) + "." + "BeginGrabObject");
+            ?? throw new MissingMethodException(nameof(PlayerControllerB) + ".BeginGrabObject");
 
         int layer = LayerMask.NameToLayer("PlayerRagdoll");
         // When no layer has that name, NameToLayer gives -1 and layer 20 is used instead.
@@ -183,7 +183,7 @@ internal static class BodyGrabPoints
 
         if (closeRay)
         {
-            var hitObject = ((Component)rayHit.collider).gameObject;
+            var hitObject = rayHit.collider.gameObject;
 
             if ((1 << hitObject.layer & ragdollMask) != 0)
             {
