@@ -1,4 +1,4 @@
-// Jobs 12, 14-18: announce VR, item errors, player ID mix-up, stuck lever and gear stick, muffle fixes, late-join hands.
+// Announce VR, item errors, player ID mix-up, stuck lever and gear stick, muffle fixes, late-join hands.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Jobs 22 (body grab points) and 23 (wrist inventory), through the game's and LCVR's grabs, the controllers and frames.
+// Body grab points and the wrist inventory, through the game's and LCVR's grabs, the controllers and frames.
 using System;
 using System.Collections.Generic;
 using System.Linq;

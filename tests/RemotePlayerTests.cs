@@ -1,4 +1,4 @@
-// Jobs 19-21: smooth remote hands, pushing players (sending), being pushed (receiving).
+// Smooth remote hands, pushing players (sending), being pushed (receiving).
 using System;
 using System.Collections.Generic;
 using System.Linq;
